@@ -14,9 +14,9 @@ namespace SdkSearchCustomActionForInstaller
             session?.Log("Start of SearchGenetecSdk Custom Action");
 
             ActionResult result;
-            // Holds the SDK folder path, or "" when none is found, despite the name.
-            var isInstalled = GenetecSdkSearcher.WhereIsSdkInstalled(session);
-            if(!string.IsNullOrEmpty(isInstalled))
+            // Holds the SDK folder path, or "" when none is found.
+            var sdkLocation = GenetecSdkSearcher.WhereIsSdkInstalled(session);
+            if(!string.IsNullOrEmpty(sdkLocation))
             {
                 // With a null session the lookup still runs, but no properties are set.
                 if (session != null)
@@ -24,7 +24,7 @@ namespace SdkSearchCustomActionForInstaller
                     // Properties are set on both branches, so their values always reflect the
                     // latest search.
                     session["GENETEC_SDK_FOUND"] = "1";
-                    session["GENETEC_SDK_DIRECTORY"] = isInstalled;
+                    session["GENETEC_SDK_DIRECTORY"] = sdkLocation;
                 }
                 
                 result = ActionResult.Success;
