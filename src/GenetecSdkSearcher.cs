@@ -92,9 +92,9 @@ namespace SdkSearchCustomActionForInstaller
         /// Get Installation Path of latest SDK version from Registry
         /// </summary>
         /// <param name="registryKeyName">Registry string value</param>
-        /// <param name="ss">Trace logger</param>
+        /// <param name="session">Trace logger</param>
         /// <returns>Registry value content</returns>
-        private static string GetLatestSdkLocationFromRegistry(string registryKeyName, Session ss)
+        private static string GetLatestSdkLocationFromRegistry(string registryKeyName, Session session)
         {
             // A missing key gives null, which is returned as "not found". The key is disposed in
             // the finally block on every path.
@@ -105,7 +105,7 @@ namespace SdkSearchCustomActionForInstaller
                 {
                     return null;
                 }
-                ss?.Log($"Looking inside the registry: {registryKey.Name}");
+                session?.Log($"Looking inside the registry: {registryKey.Name}");
 
                 var versionPaths = registryKey.GetSubKeyNames().Select(s =>
                 {
@@ -116,7 +116,7 @@ namespace SdkSearchCustomActionForInstaller
                     {
                         if (subkey == null)
                         {
-                            ss?.Log($"ERROR: An error occurred while opening subkey '{s}' of registry key '{registryKey}'");
+                            session?.Log($"ERROR: An error occurred while opening subkey '{s}' of registry key '{registryKey}'");
                             return null;
                         }
 
@@ -124,14 +124,14 @@ namespace SdkSearchCustomActionForInstaller
                         // paths that are empty or not an existing directory. Each skip is logged.
                         if (subkey.GetValue(SdkInstallPathName) == null)
                         {
-                            ss?.Log($"Key '{subkey}' does not contain value '{SdkInstallPathName}', skipping...");
+                            session?.Log($"Key '{subkey}' does not contain value '{SdkInstallPathName}', skipping...");
                             return null;
                         }
 
                         var installationPath = subkey.GetValue(SdkInstallPathName).ToString();
                         if (!string.IsNullOrEmpty(installationPath) && Directory.Exists(installationPath))
                         {
-                            ss?.Log($"The InstallationPath is found and the directory exists at: {installationPath} version: {version}");
+                            session?.Log($"The InstallationPath is found and the directory exists at: {installationPath} version: {version}");
                             return new
                             {
                                 Version = version,
@@ -139,7 +139,7 @@ namespace SdkSearchCustomActionForInstaller
                             };
                         }
 
-                        ss?.Log("The Installation path is invalid at: " + installationPath);
+                        session?.Log("The Installation path is invalid at: " + installationPath);
 
                         return null;
                     }
