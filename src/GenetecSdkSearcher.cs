@@ -34,8 +34,7 @@ namespace SdkSearchCustomActionForInstaller
             var sdkLocations = GetSdkLocations(session);
             
             // Returns "" rather than null when nothing is found. Callers test with IsNullOrEmpty.
-            var installationPath = ValidateAndTraceSdkLocation(sdkLocations, session);
-            return installationPath;
+            return ValidateAndTraceSdkLocation(sdkLocations, session);
         }
 
         /// <summary>
